@@ -48,11 +48,12 @@ namespace MySolidWorksAddIn
             if (!info.Exists || info.Length < MaxLogFileSize)
                 return;
 
-            // Second-level timestamps; a second rotation within the same second would make
-            // File.Move fail, and the catch in Write would drop that line.
             string timestamp = DateTime.Now.ToString("yyyy-MM-dd-HHmmss");
             string currentTimestampFile = $"addin-{timestamp}.log";
             string archivePath = Path.Combine(LogDirectory, currentTimestampFile);
+            // A rotation earlier in the same second left an archive under this name; it is
+            // older, so it goes as the loop below would delete it.
+            File.Delete(archivePath);
             File.Move(LogFilePath, archivePath);
 
             foreach (var oldFile in Directory.GetFiles(LogDirectory, "addin-*.log"))

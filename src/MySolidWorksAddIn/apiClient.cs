@@ -441,7 +441,7 @@ namespace MySolidWorksAddIn
             var requestBody = new { fileIDs = new[] { fileID } };
             string jsonData = JsonConvert.SerializeObject(requestBody);
 
-            string responseBody = await SendAuthenticatedRequest(HttpMethod.Put, "/files/checkout", jsonData);
+            string responseBody = await SendAuthenticatedRequest(HttpMethod.Put, ApiEndpoints.Checkout, jsonData);
 
             CheckoutAndCancelCheckoutResponse response = JsonConvert.DeserializeObject<CheckoutAndCancelCheckoutResponse>(responseBody);
             return response;
@@ -452,19 +452,18 @@ namespace MySolidWorksAddIn
             var requestBody = new { fileIDs = new[] { fileID } };
             string jsonData = JsonConvert.SerializeObject(requestBody);
 
-            string responseBody = await SendAuthenticatedRequest(HttpMethod.Put, "/files/cancelCheckout", jsonData);
+            string responseBody = await SendAuthenticatedRequest(HttpMethod.Put, ApiEndpoints.CancelCheckout, jsonData);
 
             CheckoutAndCancelCheckoutResponse response = JsonConvert.DeserializeObject<CheckoutAndCancelCheckoutResponse>(responseBody);
             return response;
         }
 
         /// <summary>
-        /// Returns null when the response has no "data" field. The fileID goes into the path
-        /// unescaped.
+        /// Returns null when the response has no "data" field. The fileID is escaped into the path.
         /// </summary>
         public static async Task<FileHashData> FetchChangeData(string fileID)
         {
-            string queryPath = $"/files/{fileID}/hash_and_updated_at";
+            string queryPath = string.Format(ApiEndpoints.FileHashAndUpdatedAt, Uri.EscapeDataString(fileID));
 
             string responseBody = await SendAuthenticatedRequest(HttpMethod.Get, queryPath);
 
@@ -488,7 +487,7 @@ namespace MySolidWorksAddIn
 
             string baseUrl = envConfig.ApiEndpoint;
             string encodedCompanyName = Uri.EscapeDataString(companyName);
-            string requestUrl = baseUrl + $"/domainMetadata/{encodedCompanyName}";
+            string requestUrl = baseUrl + string.Format(ApiEndpoints.DomainMetadata, encodedCompanyName);
 
             Logger.Info($"[GetSSODomainMetadataAsync] GET {requestUrl}");
 
@@ -546,7 +545,7 @@ namespace MySolidWorksAddIn
 
             string baseUrl = envConfig.CognitoUserPoolBaseUrl.TrimEnd('/');
 
-            return baseUrl + "/oauth2/authorize"
+            return baseUrl + ApiEndpoints.OAuth2Authorize
                 + "?identity_provider=" + Uri.EscapeDataString(metadata.Idp)
                 + "&redirect_uri=" + Uri.EscapeDataString(envConfig.RedirectUri)
                 + $"&state={localPort}"
@@ -568,7 +567,7 @@ namespace MySolidWorksAddIn
                 throw new InvalidOperationException($"SSO is not configured for the {environment} environment.");
 
             string baseUrl = envConfig.CognitoUserPoolBaseUrl.TrimEnd('/');
-            var tokenUrl = baseUrl + "/oauth2/token";
+            var tokenUrl = baseUrl + ApiEndpoints.OAuth2Token;
 
             var formContent = new FormUrlEncodedContent(new[]
             {
