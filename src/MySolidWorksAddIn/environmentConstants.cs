@@ -1,5 +1,7 @@
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace MySolidWorksAddIn
 {
@@ -9,12 +11,35 @@ namespace MySolidWorksAddIn
         public string Region { get; set; }
         public string CognitoClientId { get; set; }
         public string CognitoUserPoolBaseUrl { get; set; }
-        public string CognitoIdpEndpoint => $"https://cognito-idp.{Region}.amazonaws.com/";
+        private string _cognitoIdpEndpoint;
+
+        /// <summary>Cognito's address in the Region unless a settings file sets another.</summary>
+        public string CognitoIdpEndpoint
+        {
+            get => _cognitoIdpEndpoint ?? $"https://cognito-idp.{Region}.amazonaws.com/";
+            set => _cognitoIdpEndpoint = value;
+        }
         public string RedirectUri { get; set; }
     }
 
     public static class EnvironmentConstants
     {
+        /// <summary>
+        /// The optional environments.json in the add-in's data folder replaces each built-in entry
+        /// that it names with its own, e.g. to point the add-in at servers on this machine.
+        /// </summary>
+        static EnvironmentConstants()
+        {
+            string settingsPath = AppPaths.Combine("environments.json");
+            if (!File.Exists(settingsPath))
+                return;
+
+            var settings = JsonConvert.DeserializeObject<Dictionary<string, EnvironmentConfig>>(File.ReadAllText(settingsPath));
+            foreach (var entry in settings)
+                Environments[entry.Key] = entry.Value;
+            Logger.Info($"[EnvironmentConstants] Read {settings.Count} environment(s) from {settingsPath}");
+        }
+
         public static string BuildCustomEnvironmentKey(string companyName)
         {
             if (string.IsNullOrEmpty(companyName))
