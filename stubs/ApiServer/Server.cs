@@ -75,7 +75,9 @@ namespace ApiServer
         {
             var request = context.Request;
             string method = request.HttpMethod;
-            string path = request.Url.AbsolutePath;
+            // The path as sent, still escaped: Mono's Request.Url unescapes it, so an escaped '/',
+            // '?' or '#' in an id would split it.
+            string path = request.RawUrl.Split('?')[0];
             try
             {
                 lock (_lock)
@@ -91,7 +93,7 @@ namespace ApiServer
                     else if (method == "GET" && path.StartsWith("/domainMetadata/"))
                         DomainMetadata(context, Uri.UnescapeDataString(path.Substring("/domainMetadata/".Length)));
                     else if (path.StartsWith("/files/"))
-                        Files(context);
+                        Files(context, path.Split('/')); // "", "files", ...
                     else
                         Reply(context, 404, new { message = "Not found." });
                 }
@@ -200,7 +202,7 @@ namespace ApiServer
             Reply(context, 200, new { message = matches.Length > 0 ? "OK" : "No SSO configuration for this domain.", data = matches });
         }
 
-        private void Files(HttpListenerContext context)
+        private void Files(HttpListenerContext context, string[] segments)
         {
             var request = context.Request;
             string authorization = request.Headers["Authorization"] ?? "";
@@ -210,7 +212,6 @@ namespace ApiServer
                 return;
             }
 
-            string[] segments = request.Url.AbsolutePath.Split('/'); // "", "files", ...
             if (request.HttpMethod == "PUT" && (segments[2] == "checkout" || segments[2] == "cancelCheckout") && segments.Length == 3)
             {
                 bool checkout = segments[2] == "checkout";

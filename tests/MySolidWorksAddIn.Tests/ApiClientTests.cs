@@ -58,6 +58,18 @@ namespace MySolidWorksAddIn.Tests
             await Assert.ThrowsAsync<ArgumentException>(() => ApiClient.GetSSODomainMetadataAsync("PDM", " "));
         }
 
+        [Fact]
+        public async Task FetchChangeData_SendsTheWholeId_AndFailsWithTheServersMessageForAnUnknownOne()
+        {
+            await AuthManager.SignInAsync(new FormResponse { SelectedEnvironment = "PDM", Email = "ada@dorbenor.example", Password = "Correct-Horse-1" });
+            ApiClient.Initialize(AuthManager.EnsureAuthenticatedAsync);
+
+            // Unescaped, the '/' would send "/files/PRT-1001/2/hash_and_updated_at".
+            var unknown = await Assert.ThrowsAsync<Exception>(() => ApiClient.FetchChangeData("PRT-1001/2"));
+
+            Assert.Equal("File not found.", unknown.Message);
+        }
+
         /// <summary>The steps AuthenticateWithSSOAsync joins, with the test in the browser's place.</summary>
         [Fact]
         public async Task SSOSteps_BringTheCodeToTheCallbackServer_AndExchangeItForTokensOnce()

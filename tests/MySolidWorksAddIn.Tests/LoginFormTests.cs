@@ -9,7 +9,7 @@ namespace MySolidWorksAddIn.Tests
     {
         public LoginFormTests(TestEnvironment environment) { }
 
-        private static FormResponse ShowAndFill(Action<LoginForm> whileShown)
+        private static FormResponse ShowAndFill(Action<LoginForm> whileShown) => UiThread.Invoke(() =>
         {
             using (var form = new LoginForm())
             {
@@ -17,7 +17,7 @@ namespace MySolidWorksAddIn.Tests
                 form.ShowDialog();
                 return form.Response;
             }
-        }
+        });
 
         [Fact]
         public void SignIn_GivesWhatWasEntered_ForAPlainEnvironment()

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using ApiServer;
 using Xunit;
 
@@ -47,4 +49,36 @@ namespace MySolidWorksAddIn.Tests
     /// <summary>One collection for every test: they share the add-in's static state, so none runs in parallel.</summary>
     [CollectionDefinition("AddIn")]
     public class AddInCollection : ICollectionFixture<TestEnvironment> { }
+}
+
+namespace MySolidWorksAddIn.Tests
+{
+    /// <summary>
+    /// The one thread that runs the tests' forms, with a message loop as SolidWorks' UI thread has.
+    /// Mono's WinForms sends async continuations to the first thread that used it, so every
+    /// form of the test run is shown here.
+    /// </summary>
+    internal static class UiThread
+    {
+        private static readonly Control LoopControl = StartLoop();
+
+        private static Control StartLoop()
+        {
+            Control loopControl = null;
+            var started = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                loopControl = new Control();
+                loopControl.CreateControl();
+                started.Set();
+                Application.Run();
+            }) { IsBackground = true }.Start();
+            started.Wait();
+            return loopControl;
+        }
+
+        public static T Invoke<T>(Func<T> action) => (T)LoopControl.Invoke(action);
+
+        public static void BeginInvoke(Action action) => LoopControl.BeginInvoke(action);
+    }
 }
