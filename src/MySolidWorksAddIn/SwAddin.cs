@@ -37,6 +37,9 @@ namespace MySolidWorksAddIn
 
         private ISldWorks _swApp;
 
+        /// <summary>"Item@Menu", as SolidWorks names a menu item when it is added and removed.</summary>
+        private static string MenuItemPath(int item) => $"{MenuItems[item, 0]}@{MenuName}";
+
         public bool ConnectToSW(object ThisSW, int Cookie)
         {
             _swApp = (ISldWorks)ThisSW;
@@ -45,7 +48,7 @@ namespace MySolidWorksAddIn
 
             foreach (int documentType in MenuDocumentTypes)
                 for (int i = 0; i < MenuItems.GetLength(0); i++)
-                    _swApp.AddMenuItem4(documentType, Cookie, $"{MenuItems[i, 0]}@{MenuName}", -1, MenuItems[i, 1], "", MenuItems[i, 0], "");
+                    _swApp.AddMenuItem4(documentType, Cookie, MenuItemPath(i), -1, MenuItems[i, 1], "", MenuItems[i, 0], "");
 
             Logger.Info("[SwAddin.ConnectToSW] Connected, PDM menu added");
             return true;
@@ -55,7 +58,7 @@ namespace MySolidWorksAddIn
         {
             foreach (int documentType in MenuDocumentTypes)
                 for (int i = 0; i < MenuItems.GetLength(0); i++)
-                    _swApp.RemoveMenu(documentType, $"{MenuItems[i, 0]}@{MenuName}", "");
+                    _swApp.RemoveMenu(documentType, MenuItemPath(i), "");
 
             Logger.Info("[SwAddin.DisconnectFromSW] Disconnected, PDM menu removed");
             return true;
