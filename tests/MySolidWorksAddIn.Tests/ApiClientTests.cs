@@ -61,7 +61,7 @@ namespace MySolidWorksAddIn.Tests
         [Fact]
         public async Task FetchChangeData_SendsTheWholeId_AndFailsWithTheServersMessageForAnUnknownOne()
         {
-            await AuthManager.SignInAsync(new FormResponse { SelectedEnvironment = "PDM", Email = "ada@dorbenor.example", Password = "Correct-Horse-1" });
+            await TestEnvironment.SignInToPdm();
             ApiClient.Initialize(AuthManager.EnsureAuthenticatedAsync);
 
             // Unescaped, the '/' would send "/files/PRT-1001/2/hash_and_updated_at".

@@ -31,12 +31,7 @@ namespace MySolidWorksAddIn.Tests
         [Fact]
         public async Task ARequestRefusedWith401_IsRetriedWithARefreshedAccessToken()
         {
-            var signedIn = await AuthManager.SignInAsync(new FormResponse
-            {
-                SelectedEnvironment = "PDM",
-                Email = "ada@dorbenor.example",
-                Password = "Correct-Horse-1",
-            });
+            var signedIn = await TestEnvironment.SignInToPdm();
             TokenStorage.Save(new CredentialsObject("an-access-token-the-server-never-issued", "PDM", signedIn.RefreshToken));
             ApiClient.Initialize(AuthManager.EnsureAuthenticatedAsync);
 

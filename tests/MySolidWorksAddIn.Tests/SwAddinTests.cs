@@ -27,7 +27,7 @@ namespace MySolidWorksAddIn.Tests
             _environment = environment;
             _sldWorks = new SldWorks(_messages);
             _addin.ConnectToSW(_sldWorks, 7);
-            AuthManager.SignInAsync(new FormResponse { SelectedEnvironment = "PDM", Email = "ada@dorbenor.example", Password = "Correct-Horse-1" }).Wait();
+            TestEnvironment.SignInToPdm().Wait();
         }
 
         /// <summary>Types a command on the UI thread, as the host does, and waits for the message it reports.</summary>

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ApiServer;
 using Xunit;
@@ -38,6 +39,10 @@ namespace MySolidWorksAddIn.Tests
             string settings = File.ReadAllText(Path.Combine(ApiServerFolder, "environments.json"));
             File.WriteAllText(AppPaths.Combine("environments.json"), settings.Replace($"localhost:{Server.DefaultPort}", $"localhost:{port}"));
         }
+
+        /// <summary>Signs a stand-in user in to PDM through the add-in's sign-in code, so that no form opens.</summary>
+        public static Task<CredentialsObject> SignInToPdm() =>
+            AuthManager.SignInAsync(new FormResponse { SelectedEnvironment = "PDM", Email = "ada@dorbenor.example", Password = "Correct-Horse-1" });
 
         public void Dispose()
         {
