@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -533,9 +534,11 @@ namespace MySolidWorksAddIn
         // ─────────────────────────────────────────────────────
 
         /// <summary>
-        /// Builds the Cognito /oauth2/authorize URL for the browser-based SSO flow.
+        /// Builds the Cognito /oauth2/authorize URL for the browser-based SSO flow. The state carries
+        /// the local port; the PKCE challenge binds the code to this request, as only the holder of
+        /// codeVerifier can exchange it.
         /// </summary>
-        public static string BuildSSOAuthorizeUrl(string environment, SSODomainMetadata metadata, int localPort)
+        public static string BuildSSOAuthorizeUrl(string environment, SSODomainMetadata metadata, int localPort, string codeVerifier)
         {
             // The indexer throws KeyNotFoundException on an unknown environment; callers check the
             // key first.
@@ -551,14 +554,32 @@ namespace MySolidWorksAddIn
                 + $"&state={localPort}"
                 + "&response_type=" + Uri.EscapeDataString(metadata.SecretResponseType)
                 + "&client_id=" + envConfig.CognitoClientId
-                + "&scope=" + Uri.EscapeDataString(metadata.Scope);
+                + "&scope=" + Uri.EscapeDataString(metadata.Scope)
+                + "&code_challenge_method=S256&code_challenge=" + Base64Url(SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(codeVerifier)));
         }
 
         /// <summary>
-        /// Exchanges an OIDC authorization code for Cognito tokens.
+        /// A new PKCE code verifier: 32 random bytes, base64url-encoded (43 characters).
+        /// </summary>
+        public static string NewCodeVerifier()
+        {
+            var bytes = new byte[32];
+            using (var rng = RandomNumberGenerator.Create())
+                rng.GetBytes(bytes);
+            return Base64Url(bytes);
+        }
+
+        private static string Base64Url(byte[] bytes)
+        {
+            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
+        /// <summary>
+        /// Exchanges an OIDC authorization code for Cognito tokens, with the PKCE verifier that the
+        /// authorize URL was built with.
         /// </summary>
         public static async Task<CognitoTokenResponse> ExchangeCodeForTokensAsync(
-            string environment, string code, string callbackUri)
+            string environment, string code, string callbackUri, string codeVerifier)
         {
             Logger.Info($"[ExchangeCodeForTokensAsync] Exchanging code for tokens, environment={environment}");
 
@@ -575,6 +596,7 @@ namespace MySolidWorksAddIn
                 new KeyValuePair<string, string>("client_id", envConfig.CognitoClientId),
                 new KeyValuePair<string, string>("code", code),
                 new KeyValuePair<string, string>("redirect_uri", callbackUri),
+                new KeyValuePair<string, string>("code_verifier", codeVerifier),
             });
 
             try
@@ -630,7 +652,8 @@ namespace MySolidWorksAddIn
                 // 31234 is the port asked for; the port actually bound is returned and used from
                 // then on.
                 int port = await callbackServer.StartAsync(31234);
-                string authorizeUrl = BuildSSOAuthorizeUrl(environment, metadata, port);
+                string codeVerifier = NewCodeVerifier();
+                string authorizeUrl = BuildSSOAuthorizeUrl(environment, metadata, port, codeVerifier);
 
                 Logger.Info($"[AuthenticateWithSSOAsync] Opening browser for SSO authentication");
                 Process.Start(new ProcessStartInfo(authorizeUrl) { UseShellExecute = true });
@@ -652,7 +675,7 @@ namespace MySolidWorksAddIn
 
                     // The redirect_uri must match the one sent in the authorize URL, so the
                     // configured RedirectUri is used rather than the local callback address.
-                    var tokenResponse = await ExchangeCodeForTokensAsync(environment, code, envConfig.RedirectUri);
+                    var tokenResponse = await ExchangeCodeForTokensAsync(environment, code, envConfig.RedirectUri, codeVerifier);
                     Logger.Info("[AuthenticateWithSSOAsync] SSO authentication completed successfully");
                     return tokenResponse;
                 }

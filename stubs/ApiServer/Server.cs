@@ -29,7 +29,7 @@ namespace ApiServer
         // token or code -> the user's email
         private readonly Dictionary<string, string> _accessTokens = new Dictionary<string, string>();
         private readonly Dictionary<string, string> _refreshTokens = new Dictionary<string, string>();
-        private readonly Dictionary<string, KeyValuePair<string, string>> _codes = new Dictionary<string, KeyValuePair<string, string>>(); // code -> (email, redirect_uri)
+        private readonly Dictionary<string, string[]> _codes = new Dictionary<string, string[]>(); // code -> (email, redirect_uri, PKCE code_challenge)
         private readonly Dictionary<string, string> _checkedOutBy = new Dictionary<string, string>();  // file id -> email
 
         public static void Main(string[] args)
@@ -160,7 +160,7 @@ namespace ApiServer
             }
 
             string code = NewToken();
-            _codes[code] = new KeyValuePair<string, string>((string)company["user"], redirectUri);
+            _codes[code] = new[] { (string)company["user"], redirectUri, query["code_challenge"] };
             Redirect(context, $"{redirectUri}?code={code}&state={Uri.EscapeDataString(query["state"] ?? "")}");
         }
 
@@ -168,14 +168,15 @@ namespace ApiServer
         {
             var form = HttpUtility.ParseQueryString(ReadBody(context.Request));
             string code = form["code"] ?? "";
-            if (form["grant_type"] != "authorization_code" || !_codes.TryGetValue(code, out var issued) || issued.Value != form["redirect_uri"])
+            if (form["grant_type"] != "authorization_code" || !_codes.TryGetValue(code, out var issued) || issued[1] != form["redirect_uri"]
+                || (issued[2] != null && issued[2] != CodeChallenge(form["code_verifier"] ?? "")))
             {
                 Reply(context, 400, new { error = "invalid_grant" });
                 return;
             }
 
             _codes.Remove(code);
-            string email = issued.Key;
+            string email = issued[0];
             Reply(context, 200, new { id_token = NewToken(), access_token = Issue(_accessTokens, email), refresh_token = Issue(_refreshTokens, email), expires_in = 3600, token_type = "Bearer" });
         }
 
@@ -263,6 +264,13 @@ namespace ApiServer
         }
 
         private static string NewToken() => Guid.NewGuid().ToString("N");
+
+        /// <summary>PKCE's S256 method: the base64url SHA-256 of the verifier.</summary>
+        private static string CodeChallenge(string codeVerifier)
+        {
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(codeVerifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
 
         private static string Issue(Dictionary<string, string> issued, string email)
         {

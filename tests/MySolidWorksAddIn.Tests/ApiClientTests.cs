@@ -72,24 +72,27 @@ namespace MySolidWorksAddIn.Tests
 
         /// <summary>The steps AuthenticateWithSSOAsync joins, with the test in the browser's place.</summary>
         [Fact]
-        public async Task SSOSteps_BringTheCodeToTheCallbackServer_AndExchangeItForTokensOnce()
+        public async Task SSOSteps_BringTheCodeToTheCallbackServer_AndExchangeItForTokensOnce_WithItsOwnVerifierOnly()
         {
             string redirectUri = EnvironmentConstants.Environments["Custom:dorbenor"].RedirectUri;
+            string codeVerifier = ApiClient.NewCodeVerifier();
             var metadata = await ApiClient.GetSSODomainMetadataAsync("Custom:dorbenor", "dorbenor");
             using (var callbackServer = new SSOCallbackServer())
             using (var browser = new HttpClient())
             using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
             {
                 int port = await callbackServer.StartAsync();
-                string page = await browser.GetStringAsync(ApiClient.BuildSSOAuthorizeUrl("Custom:dorbenor", metadata, port));
+                string page = await browser.GetStringAsync(ApiClient.BuildSSOAuthorizeUrl("Custom:dorbenor", metadata, port, codeVerifier));
                 string code = await callbackServer.WaitForCodeAsync(timeout.Token);
 
-                var tokens = await ApiClient.ExchangeCodeForTokensAsync("Custom:dorbenor", code, redirectUri);
+                // A code that reaches the callback from another authorize request has another verifier.
+                await Assert.ThrowsAsync<Exception>(() => ApiClient.ExchangeCodeForTokensAsync("Custom:dorbenor", code, redirectUri, ApiClient.NewCodeVerifier()));
+                var tokens = await ApiClient.ExchangeCodeForTokensAsync("Custom:dorbenor", code, redirectUri, codeVerifier);
 
                 Assert.Contains("Sign-in Complete", page);
                 Assert.False(string.IsNullOrEmpty(tokens.AccessToken));
                 Assert.False(string.IsNullOrEmpty(tokens.RefreshToken));
-                await Assert.ThrowsAsync<Exception>(() => ApiClient.ExchangeCodeForTokensAsync("Custom:dorbenor", code, redirectUri));
+                await Assert.ThrowsAsync<Exception>(() => ApiClient.ExchangeCodeForTokensAsync("Custom:dorbenor", code, redirectUri, codeVerifier));
             }
         }
 
