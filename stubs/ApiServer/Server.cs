@@ -29,7 +29,7 @@ namespace ApiServer
         // token or code -> the user's email
         private readonly Dictionary<string, string> _accessTokens = new Dictionary<string, string>();
         private readonly Dictionary<string, string> _refreshTokens = new Dictionary<string, string>();
-        private readonly Dictionary<string, string[]> _codes = new Dictionary<string, string[]>(); // code -> (email, redirect_uri, PKCE code_challenge)
+        private readonly Dictionary<string, (string Email, string RedirectUri, string CodeChallenge)> _codes = new Dictionary<string, (string, string, string)>();
         private readonly Dictionary<string, string> _checkedOutBy = new Dictionary<string, string>();  // file id -> email
 
         public static void Main(string[] args)
@@ -160,7 +160,7 @@ namespace ApiServer
             }
 
             string code = NewToken();
-            _codes[code] = new[] { (string)company["user"], redirectUri, query["code_challenge"] };
+            _codes[code] = ((string)company["user"], redirectUri, query["code_challenge"]);
             Redirect(context, $"{redirectUri}?code={code}&state={Uri.EscapeDataString(query["state"] ?? "")}");
         }
 
@@ -168,15 +168,15 @@ namespace ApiServer
         {
             var form = HttpUtility.ParseQueryString(ReadBody(context.Request));
             string code = form["code"] ?? "";
-            if (form["grant_type"] != "authorization_code" || !_codes.TryGetValue(code, out var issued) || issued[1] != form["redirect_uri"]
-                || (issued[2] != null && issued[2] != CodeChallenge(form["code_verifier"] ?? "")))
+            if (form["grant_type"] != "authorization_code" || !_codes.TryGetValue(code, out var issued) || issued.RedirectUri != form["redirect_uri"]
+                || (issued.CodeChallenge != null && issued.CodeChallenge != CodeChallenge(form["code_verifier"] ?? "")))
             {
                 Reply(context, 400, new { error = "invalid_grant" });
                 return;
             }
 
             _codes.Remove(code);
-            string email = issued[0];
+            string email = issued.Email;
             Reply(context, 200, new { id_token = NewToken(), access_token = Issue(_accessTokens, email), refresh_token = Issue(_refreshTokens, email), expires_in = 3600, token_type = "Bearer" });
         }
 
