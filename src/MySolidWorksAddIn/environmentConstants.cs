@@ -53,11 +53,9 @@ namespace MySolidWorksAddIn
         {
             get
             {
-                var s = new List<string>();
                 // "Custom" is not a key in Environments itself; it must be turned into a full key
                 // with BuildCustomEnvironmentKey.
-                s.AddRange(new[] { "PDM", "GOV", "Beta", "Custom" });
-                return s.ToArray();
+                return new[] { "PDM", "GOV", "Beta", "Custom" };
             }
         }
 
