@@ -444,8 +444,7 @@ namespace MySolidWorksAddIn
 
             string responseBody = await SendAuthenticatedRequest(HttpMethod.Put, ApiEndpoints.Checkout, jsonData);
 
-            CheckoutAndCancelCheckoutResponse response = JsonConvert.DeserializeObject<CheckoutAndCancelCheckoutResponse>(responseBody);
-            return response;
+            return JsonConvert.DeserializeObject<CheckoutAndCancelCheckoutResponse>(responseBody);
         }
 
         public static async Task<CheckoutAndCancelCheckoutResponse> CancelCheckOut(string fileID)
@@ -455,8 +454,7 @@ namespace MySolidWorksAddIn
 
             string responseBody = await SendAuthenticatedRequest(HttpMethod.Put, ApiEndpoints.CancelCheckout, jsonData);
 
-            CheckoutAndCancelCheckoutResponse response = JsonConvert.DeserializeObject<CheckoutAndCancelCheckoutResponse>(responseBody);
-            return response;
+            return JsonConvert.DeserializeObject<CheckoutAndCancelCheckoutResponse>(responseBody);
         }
 
         /// <summary>
