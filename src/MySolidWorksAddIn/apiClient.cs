@@ -553,7 +553,14 @@ namespace MySolidWorksAddIn
                 + "&response_type=" + Uri.EscapeDataString(metadata.SecretResponseType)
                 + "&client_id=" + envConfig.CognitoClientId
                 + "&scope=" + Uri.EscapeDataString(metadata.Scope)
-                + "&code_challenge_method=S256&code_challenge=" + Base64Url(SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(codeVerifier)));
+                + "&code_challenge_method=S256&code_challenge=" + CodeChallenge(codeVerifier);
+        }
+
+        /// <summary>PKCE's S256 method: the base64url SHA-256 of the verifier.</summary>
+        private static string CodeChallenge(string codeVerifier)
+        {
+            using (var sha = SHA256.Create())
+                return Base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(codeVerifier)));
         }
 
         /// <summary>
